@@ -1,0 +1,16 @@
+using System.Collections.Concurrent;
+using System.Security.Cryptography;
+
+namespace BusinessAutomationPro.Infrastructure.Updates;
+
+/// <summary>
+/// Result of stopping the elevated bootstrap. TerminationUnconfirmed means a kill was attempted but
+/// its end could not be confirmed.
+/// </summary>
+internal enum ElevatedBootstrapStopStatus
+{
+    CompletedSuccessfully,
+    ExitedCooperatively,
+    Terminated,
+    TerminationUnconfirmed
+}
