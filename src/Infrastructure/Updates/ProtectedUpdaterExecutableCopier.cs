@@ -12,7 +12,7 @@ internal sealed class ProtectedUpdaterExecutableCopier
 {
     internal static PortableUpdateDirectoryRetryPolicy ProductionRetryPolicy { get; } = new(
         maximumAttempts: 16,
-        initialDelay: TimeSpan.FromMilliseconds(250),
+        baseDelay: TimeSpan.FromMilliseconds(250),
         maximumDelay: TimeSpan.FromSeconds(1));
 
     private readonly PortableUpdateDirectoryRetryPolicy _retryPolicy;
