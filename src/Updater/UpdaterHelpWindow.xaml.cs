@@ -127,6 +127,11 @@ internal partial class UpdaterHelpWindow : Window
         ContentScrollViewer.ScrollToTop();
     }
 
+    private void CloseButton_Click(object sender, MouseButtonEventArgs e)
+    {
+        Close();
+    }
+
     private void ClampToWorkArea()
     {
         Rect workArea = SystemParameters.WorkArea;
