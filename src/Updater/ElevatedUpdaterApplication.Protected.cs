@@ -1,5 +1,4 @@
 using System.IO;
-using System.Runtime.Versioning;
 using BusinessAutomationPro.Infrastructure.Updates;
 using Microsoft.Win32;
 
@@ -191,7 +190,6 @@ internal sealed partial class ElevatedUpdaterApplication
         }
     }
 
-    [SupportedOSPlatform("windows")]
     private static bool HasLegacyFontRegistration(string root)
     {
         using var fonts = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Fonts");
