@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 using System.Security.Cryptography;
 using BusinessAutomationPro.Infrastructure.Updates;
 
@@ -29,6 +30,16 @@ public sealed class BootstrapTests : IDisposable
             process.Dispose();
         }
         Directory.Delete(_folder, recursive: true);
+    }
+
+    [Fact]
+    public void MainRefusesToRunOffWindowsBeforeAnythingElse()
+    {
+        MethodInfo main = typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!;
+
+        object? exitCode = main.Invoke(null, [new[] { "--bootstrap", Path.Combine(_folder, "handoff.json") }]);
+
+        Assert.Equal(11, exitCode);
     }
 
     [Theory]
