@@ -38,6 +38,8 @@ public sealed class HelpTests : IDisposable
     [InlineData("باز\u064aاب\u064a", "بازیابی")] // Arabic yeh
     [InlineData("\u0643د خطا", "کد خطا")] // Arabic kaf
     [InlineData("باز\u200cکردن", "باز کردن")] // zero-width non-joiner where the guide has a space
+    [InlineData("تا\u0626ید", "تأیید")] // yeh with hamza where the guide has alef with hamza
+    [InlineData("نسخ\u06c0 پشتیبان", "نسخهٔ پشتیبان")] // heh with yeh above, one character
     public async Task SearchFindsPersianWordTypedDifferently(string typed, string persian)
     {
         UpdaterHelpWindowViewModel viewModel = await LoadAsync(ShippedContent);

@@ -53,13 +53,15 @@ public static class HelpSearchEngine
         }
 
         // Arabic yeh and kaf variants are folded to Persian forms and the zero-width non-joiner
-        // becomes a space, so differently typed words compare equal.
+        // becomes a space, so differently typed words compare equal. Folding follows FormD, which
+        // leaves "ئ" as an Arabic yeh and "ۀ" as U+06D5 once their hamza is split off.
         string normalized = value.Trim()
+            .Normalize(NormalizationForm.FormD)
             .Replace('ي', 'ی')
             .Replace('ى', 'ی')
             .Replace('ك', 'ک')
-            .Replace('\u200C', ' ')
-            .Normalize(NormalizationForm.FormD);
+            .Replace('\u06D5', 'ه')
+            .Replace('\u200C', ' ');
 
         var builder = new StringBuilder(normalized.Length);
         bool previousWasSpace = false;
