@@ -1,7 +1,5 @@
 using System.ComponentModel;
 using System.IO;
-using System.Security.Cryptography;
-using System.Text.Json;
 using BusinessAutomationPro.Infrastructure.Updates;
 
 namespace BusinessAutomationPro.Updater;

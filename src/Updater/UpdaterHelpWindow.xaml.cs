@@ -2,7 +2,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Media.Animation;
 using BusinessAutomationPro.Infrastructure.Help;
 
 namespace BusinessAutomationPro.Updater;

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Windows;
-using System.Windows.Controls;
 
 namespace BusinessAutomationPro.Updater;
 

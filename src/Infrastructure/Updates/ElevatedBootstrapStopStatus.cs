@@ -1,6 +1,3 @@
-using System.Collections.Concurrent;
-using System.Security.Cryptography;
-
 namespace BusinessAutomationPro.Infrastructure.Updates;
 
 /// <summary>

@@ -1,8 +1,3 @@
-using System.Collections.Concurrent;
-using System.Security;
-using System.Security.Principal;
-using System.Security.Cryptography.X509Certificates;
-
 namespace BusinessAutomationPro.Infrastructure.Updates;
 
 /// <summary>
