@@ -73,7 +73,7 @@ internal sealed partial class ElevatedUpdaterApplication
         if (!bootstrapLease.IsAcquired)
         {
             _audit.Write("UPD-BOOTSTRAP-CONCURRENT", bootstrapLease.Status.ToString());
-            return 14;
+            return (int)UpdaterExitCode.BootstrapFailed;
         }
         // The apply lease is only probed and is released at the end of this block. Bootstrap
         // refuses to start while an apply holds it, but it does not keep the lease for the
@@ -83,7 +83,7 @@ internal sealed partial class ElevatedUpdaterApplication
             if (!applyLease.IsAcquired)
             {
                 _audit.Write("UPD-BOOTSTRAP-APPLY-ACTIVE", applyLease.Status.ToString());
-                return 14;
+                return (int)UpdaterExitCode.BootstrapFailed;
             }
         }
         var helperPath = Environment.ProcessPath
@@ -95,7 +95,7 @@ internal sealed partial class ElevatedUpdaterApplication
                 StringComparison.OrdinalIgnoreCase))
         {
             _audit.Write("UPD-BOOTSTRAP-NAME", null);
-            return 12;
+            return (int)UpdaterExitCode.HandoffRejected;
         }
         var protectedRoot = Path.GetDirectoryName(helperPath)
                             ?? throw new InvalidOperationException("The updater executable has no parent directory.");
@@ -111,7 +111,7 @@ internal sealed partial class ElevatedUpdaterApplication
         if (rejection is not null)
         {
             _audit.Write("UPD-BOOTSTRAP-REJECTED", rejection);
-            return 12;
+            return (int)UpdaterExitCode.HandoffRejected;
         }
 
         var applicationPath = Path.Combine(normalizedProtectedRoot, "BusinessAutomationPro.exe");
@@ -123,7 +123,7 @@ internal sealed partial class ElevatedUpdaterApplication
                 applicationPath))
         {
             _audit.Write("UPD-BOOTSTRAP-PARENT", null);
-            return 12;
+            return (int)UpdaterExitCode.HandoffRejected;
         }
 
         // The time budget depends on package size. Cancellation comes from the caller's token,
@@ -143,13 +143,13 @@ internal sealed partial class ElevatedUpdaterApplication
         Exception? exception = null;
         // The exit code defaults to 14, so every path that does not reach the ready signal reports
         // failure.
-        var exitCode = 14;
+        var exitCode = (int)UpdaterExitCode.BootstrapFailed;
         try
         {
             if (!await ElevatedUpdateProtocol.VerifyPackageAsync(publicHandoff, token).ConfigureAwait(false))
             {
                 _audit.Write("UPD-BOOTSTRAP-PACKAGE", null);
-                exitCode = 13;
+                exitCode = (int)UpdaterExitCode.PackageRejected;
             }
             else
             {
@@ -192,7 +192,7 @@ internal sealed partial class ElevatedUpdaterApplication
                 if (bootstrapProcess is null)
                 {
                     _audit.Write("UPD-BOOTSTRAP-CHILD", null);
-                    exitCode = 14;
+                    exitCode = (int)UpdaterExitCode.BootstrapFailed;
                 }
                 else if (!await _processHandshake
                              .WaitForReadySignalAsync(bootstrapProcess, readyPath, token)
@@ -200,12 +200,12 @@ internal sealed partial class ElevatedUpdaterApplication
                 {
                     _processHandshake.TerminateUnreadyProtectedUpdater(bootstrapProcess);
                     _audit.Write("UPD-BOOTSTRAP-PROTECTED-NOT-READY", null);
-                    exitCode = 14;
+                    exitCode = (int)UpdaterExitCode.BootstrapFailed;
                 }
                 else
                 {
                     _audit.Write("UPD-BOOTSTRAP-READY", publicHandoff.Version);
-                    exitCode = 0;
+                    exitCode = (int)UpdaterExitCode.Success;
                 }
             }
         }
@@ -219,7 +219,7 @@ internal sealed partial class ElevatedUpdaterApplication
             _audit.Write(
                 File.Exists(cancellationPath) ? "UPD-BOOTSTRAP-CANCELLED" : "UPD-BOOTSTRAP-TIMEOUT",
                 $"BudgetSeconds={timeout.TotalSeconds:0}");
-            exitCode = 14;
+            exitCode = (int)UpdaterExitCode.BootstrapFailed;
         }
         catch (Exception ex) when (ex is IOException
                                        or UnauthorizedAccessException
@@ -230,7 +230,7 @@ internal sealed partial class ElevatedUpdaterApplication
                 _processHandshake.TerminateUnreadyProtectedUpdater(bootstrapProcess);
             }
             _audit.Write("UPD-BOOTSTRAP-FAILED", ex.Message);
-            exitCode = 14;
+            exitCode = (int)UpdaterExitCode.BootstrapFailed;
         }
         catch (Exception fault)
         {

@@ -13,7 +13,7 @@ internal static class Program
         // the audit log is created.
         if (!OperatingSystem.IsWindows() || !IsAdministrator())
         {
-            return 11;
+            return (int)UpdaterExitCode.NotElevated;
         }
 
         try
@@ -43,7 +43,7 @@ internal static class Program
         {
             UpdaterAuditLog.CreateDefault(TimeProvider.System)
                 .Write("UPD-HELPER-UNHANDLED", ex.Message);
-            return 99;
+            return (int)UpdaterExitCode.UnhandledFailure;
         }
     }
 
