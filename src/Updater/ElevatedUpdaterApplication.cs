@@ -7,7 +7,7 @@ namespace BusinessAutomationPro.Updater;
 
 internal sealed partial class ElevatedUpdaterApplication
 {
-    private const long MaximumHelpContentBytes = 1_048_576;
+    internal const long MaximumHelpContentBytes = 1_048_576;
     private static readonly TimeSpan ProcessExitTimeout = TimeSpan.FromMinutes(2);
     private static readonly string UpdaterHelpRelativePath = Path.Combine("HelpContent", "fa-IR", "updater.help.json");
     private readonly string _publicKeyPem;

@@ -23,7 +23,7 @@ internal partial class UpdaterHelpWindow : Window
         JsonFileHelpContentProvider contentProvider = new(
             Path.Combine(AppContext.BaseDirectory, "HelpContent"),
             new UpdaterHelpLogger(_audit),
-            1048576);
+            ElevatedUpdaterApplication.MaximumHelpContentBytes);
         _viewModel = new UpdaterHelpWindowViewModel(contentProvider);
 
         InitializeComponent();
