@@ -139,7 +139,7 @@ internal sealed partial class ElevatedUpdaterApplication
             monitorCancellation.Token);
         var token = operationCancellation.Token;
         var workspace = ElevatedUpdateProtocol.GetProtectedWorkspacePath(normalizedProtectedRoot);
-        Process? bootstrapProcess = null;
+        Process? protectedProcess = null;
         Exception? exception = null;
         // The exit code defaults to 14, so every path that does not reach the ready signal reports
         // failure.
@@ -157,7 +157,7 @@ internal sealed partial class ElevatedUpdaterApplication
                 // Cancellation is checked between the non-cancellable steps so that a cancel or
                 // timeout stops the work before the next side effect.
                 token.ThrowIfCancellationRequested();
-                var applicationImage = await _executableCopier.CopyAsync(helperPath, workspace, token)
+                var protectedExecutable = await _executableCopier.CopyAsync(helperPath, workspace, token)
                     .ConfigureAwait(false);
                 var protectedHandoff = Path.Combine(workspace, "protected-handoff.json");
                 var readyPath = _processHandshake.GetReadyPath(workspace);
@@ -180,7 +180,7 @@ internal sealed partial class ElevatedUpdaterApplication
                 TryDeleteFile(handoffPath);
                 var startInfo = new ProcessStartInfo
                 {
-                    FileName = applicationImage,
+                    FileName = protectedExecutable,
                     WorkingDirectory = workspace,
                     UseShellExecute = false,
                     CreateNoWindow = false,
@@ -188,17 +188,17 @@ internal sealed partial class ElevatedUpdaterApplication
                 };
                 startInfo.ArgumentList.Add("--apply-protected");
                 startInfo.ArgumentList.Add(protectedHandoff);
-                bootstrapProcess = Process.Start(startInfo);
-                if (bootstrapProcess is null)
+                protectedProcess = Process.Start(startInfo);
+                if (protectedProcess is null)
                 {
                     _audit.Write("UPD-BOOTSTRAP-CHILD", null);
                     exitCode = (int)UpdaterExitCode.BootstrapFailed;
                 }
                 else if (!await _processHandshake
-                             .WaitForReadySignalAsync(bootstrapProcess, readyPath, token)
+                             .WaitForReadySignalAsync(protectedProcess, readyPath, token)
                              .ConfigureAwait(false))
                 {
-                    _processHandshake.TerminateUnreadyProtectedUpdater(bootstrapProcess);
+                    _processHandshake.TerminateUnreadyProtectedUpdater(protectedProcess);
                     _audit.Write("UPD-BOOTSTRAP-PROTECTED-NOT-READY", null);
                     exitCode = (int)UpdaterExitCode.BootstrapFailed;
                 }
@@ -211,9 +211,9 @@ internal sealed partial class ElevatedUpdaterApplication
         }
         catch (OperationCanceledException) when (operationCancellation.IsCancellationRequested)
         {
-            if (bootstrapProcess is not null)
+            if (protectedProcess is not null)
             {
-                _processHandshake.TerminateUnreadyProtectedUpdater(bootstrapProcess);
+                _processHandshake.TerminateUnreadyProtectedUpdater(protectedProcess);
             }
             var cancellationPath = ElevatedUpdateBootstrapControl.GetCancellationPath(handoffPath);
             _audit.Write(
@@ -225,9 +225,9 @@ internal sealed partial class ElevatedUpdaterApplication
                                        or UnauthorizedAccessException
                                        or InvalidDataException)
         {
-            if (bootstrapProcess is not null)
+            if (protectedProcess is not null)
             {
-                _processHandshake.TerminateUnreadyProtectedUpdater(bootstrapProcess);
+                _processHandshake.TerminateUnreadyProtectedUpdater(protectedProcess);
             }
             _audit.Write("UPD-BOOTSTRAP-FAILED", ex.Message);
             exitCode = (int)UpdaterExitCode.BootstrapFailed;
@@ -243,7 +243,7 @@ internal sealed partial class ElevatedUpdaterApplication
             monitorCancellation.Cancel();
             await monitor.ConfigureAwait(false);
             ElevatedUpdateBootstrapControl.TryDeleteCancellation(handoffPath);
-            bootstrapProcess?.Dispose();
+            protectedProcess?.Dispose();
         }
 
         if (exception is not null)
