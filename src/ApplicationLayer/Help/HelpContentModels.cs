@@ -43,7 +43,7 @@ public sealed record HelpDocument
     public List<HelpSection> Sections { get; init; } = [];
 }
 
-/// <summary>One validated help section supported by <see cref="UpdaterHelpContentView"/>.</summary>
+/// <summary>One validated help section supported by the updater help window.</summary>
 [Obfuscation(Exclude = true, ApplyToMembers = true)]
 public sealed record HelpSection
 {

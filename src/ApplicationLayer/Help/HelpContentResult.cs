@@ -1,6 +1,6 @@
 namespace BusinessAutomationPro.ApplicationLayer.Help;
 
-/// <summary>Validated load result produced by <see cref="IUpdaterHelpCatalog"/>.</summary>
+/// <summary>Validated load result produced by <see cref="IHelpContentProvider"/>.</summary>
 public sealed record HelpContentResult(
     HelpContentStatus Status,
     HelpDocument? Document,
