@@ -2,6 +2,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using BusinessAutomationPro.ApplicationLayer.Help;
 using BusinessAutomationPro.Infrastructure.Help;
 
 namespace BusinessAutomationPro.Updater;
@@ -104,8 +105,7 @@ internal partial class UpdaterHelpWindow : Window
         object sender,
         SelectionChangedEventArgs e)
     {
-        if (SectionNavigation.SelectedItem is not BusinessAutomationPro
-            .ApplicationLayer.Help.HelpSection section)
+        if (SectionNavigation.SelectedItem is not HelpSection section)
         {
             return;
         }
